@@ -57,6 +57,9 @@ namespace EvaluateLib
         {
             int size = Marshal.SizeOf(record);
             IntPtr pObject = Marshal.AllocHGlobal(size);
+            // Zero-filled first: Mono writes a char array only up to its first NUL and would leave
+            // the rest of the block as it was allocated.
+            Marshal.Copy(new byte[size], 0, pObject, size);
             // fDeleteOld is false because the freshly allocated block holds no earlier structure
             // to free.
             Marshal.StructureToPtr(record, pObject, false);

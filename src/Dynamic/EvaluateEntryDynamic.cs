@@ -127,9 +127,8 @@ namespace EvaluateLib.Dynamic
         }
 
         /// <summary>
-        /// _recInfo must be set before the engine finishes. The offline path via
-        /// BeginOffLineEval/EndOffLineEval does not set it, so this handler relies on an earlier
-        /// StartRecord.
+        /// _recInfo must be set before the engine finishes: StartRecord, OfflineEval and
+        /// BeginOffLineEval set it.
         /// </summary>
         private void evalMgr_EvalFinished(object sender, ClientEvalResultArgs e)
         {
@@ -325,6 +324,7 @@ namespace EvaluateLib.Dynamic
 
         public void OfflineEval(RecordInfo recInfo)
         {
+            _recInfo = recInfo;
             _evalMgr.BeginEval(recInfo.PaperBuffer, recInfo.EvalParms);
             string waveFile = Path.Combine(recInfo.TempPath, recInfo.SoundName);
             var buffer = File.ReadAllBytes(waveFile);
@@ -352,14 +352,13 @@ namespace EvaluateLib.Dynamic
                 LogUtil.Log.Error("EvaluateEntryDynamic::OfflineEval : ",ex);
             }
 
-            string distFile = Path.Combine(recInfo.TempPath, recInfo.DistName);
-            // This passes the field _recInfo, not the recInfo argument, so it uses whatever the
-            // last StartRecord stored. That field is null if StartRecord was never called.
-            _evalMgr.EndEval(EvalWay.Server, distFile, _recInfo);
+            _distFile = GetDistFile(recInfo);
+            _evalMgr.EndEval(recInfo.EvalWay, _distFile, recInfo);
         }
 
         public void BeginOffLineEval(RecordInfo recInfo)
         {
+            _recInfo = recInfo;
             _evalMgr.BeginEval(recInfo.PaperBuffer, recInfo.EvalParms);
         }
 
@@ -374,7 +373,7 @@ namespace EvaluateLib.Dynamic
             var thread = new Thread(() =>
                                         {
                                             _distFile = GetDistFile(recInfo);
-                                            _evalMgr.EndEval(EvalWay.Server, _distFile, recInfo);
+                                            _evalMgr.EndEval(recInfo.EvalWay, _distFile, recInfo);
                                         });
             thread.Start();
         }
@@ -512,7 +511,7 @@ namespace EvaluateLib.Dynamic
                 {
                     // Scoring is finished off the caller's thread. OnEvalOver and OnEvalResult are
                     // therefore raised on a worker thread.
-                    var thread = new Thread(() => _evalMgr.EndEval(EvalWay.Server, _distFile, _recInfo));
+                    var thread = new Thread(() => _evalMgr.EndEval(_recInfo.EvalWay, _distFile, _recInfo));
                     thread.Start();
                 }
             }

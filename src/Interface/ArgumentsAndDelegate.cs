@@ -79,6 +79,42 @@ namespace EvaluateLib.Interface
         public string ErrorMsgDetail { get; set; }
     }
 
+    //评测过程参数
+    public class OnEvalProcessEventArgs : EventArgs
+    {
+        public int WordIndex { get; set; }
+
+        public int Status { get; set; }
+
+        public WordParms WordParms { get; set; }
+    }
+
+    //单词评测参数
+    public class WordParms
+    {
+        public int Accuracy { get; set; }
+
+        public int Confidence { get; set; }
+
+        public int ErrCheckStatus { get; set; }
+
+        public int Fluency { get; set; }
+
+        public int Score { get; set; }
+
+        public int TimeBegin { get; set; }
+
+        public int TimeEnd { get; set; }
+
+        public int Utype { get; set; }
+    }
+
+    //音量校准结束参数
+    public class OnRegumvOverEventArgs : EventArgs
+    {
+        public int Result { get; set; }
+    }
+
     #endregion
     
 }
