@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using EvaluateLib.Dynamic;
+using EvaluateLib.EvalResult;
+using EvaluateLib.Interface;
+using Xunit;
+
+namespace EvaluateLib.Tests
+{
+    public class EngineTests
+    {
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        private delegate int ProcAbout(string key, StringBuilder buf, int cap);
+
+        private static ClientEvalResultArgs Evaluate(EvalHelper helper, RecordInfo record, byte[] pcm, EvalWay evalWay, string distFile)
+        {
+            ClientEvalResultArgs finished = null;
+            EventHandler<ClientEvalResultArgs> handler = (s, e) => finished = e;
+            helper.EvalFinished += handler;
+            helper.BeginEval(record.PaperBuffer, record.EvalParms);
+            for (int s = 0; s + 3200 <= pcm.Length; s += 3200)
+            {
+                helper.DoEval(pcm.Skip(s).Take(3200).ToArray());
+            }
+            helper.EndEval(evalWay, distFile, record);
+            helper.EvalFinished -= handler;
+            return finished;
+        }
+
+        [Fact]
+        public void EvalHelperScoresTheAudioAgainstThePaper()
+        {
+            string dir = TestAudio.NewTempDir();
+            var record = TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate);
+            using (var helper = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""))
+            {
+                var loud = Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Local, null);
+                Assert.Equal(0, loud.ErrCode);
+                EvaluatingResult model = loud.EvalResultDetail.EvalJsonModel;
+                Assert.Equal(new[] { "Good morning.", "How are you?" }, model.DetailVeracity.Select(x => x.Txt));
+                Assert.Equal(new[] { "How", "are", "you" }, model.DetailVeracity[1].Words.Select(x => x.Txt));
+                Assert.Equal(100, model.Integrity);
+                Assert.True(model.Score > 90 && model.FluencyScore < 100, model.ToString());
+                Assert.Equal("0", model.DetailVeracity[0].Words[0].EC);
+
+                var quiet = Evaluate(helper, record, TestAudio.Bursts(5, 1500), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
+                Assert.True(quiet.Score < 30 && quiet.Integrity == 0, quiet.ToString());
+                Assert.Equal("1", quiet.DetailVeracity[0].Words[0].EC);
+
+                string distFile = Path.Combine(dir, "rec.dat");
+                Assert.Equal(0, Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Server, distFile).ErrCode);
+                Assert.Contains("  word 2 score=", File.ReadAllText(distFile));
+
+                Assert.NotEqual(string.Empty, helper.About("version"));
+                Assert.Equal(string.Empty, helper.About("no-such-key"));
+            }
+        }
+
+        [Fact]
+        public void ChapterSavesTheReaderModelThatLaterEvaluationsBind()
+        {
+            string dir = TestAudio.NewTempDir();
+            var chapter = TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate);
+            chapter.EvalParms["category"] = "read_chapter";
+            var sentence = TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate);
+            var log = new List<EvalLogDetail>();
+            using (var helper = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""))
+            {
+                helper.EvalLogDetail += (s, e) => log.Add(e);
+                var before = Evaluate(helper, sentence, TestAudio.Bursts(5, 3000), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
+                Evaluate(helper, chapter, TestAudio.Bursts(5, 3000), EvalWay.Local, null);
+                var after = Evaluate(helper, sentence, TestAudio.Bursts(5, 3000), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
+
+                Assert.Equal(0, log.Single(x => x.EvalStep == "IseLoadUserModel").ErrCode);
+                Assert.Equal(0, log.Single(x => x.EvalStep == "IseBindUserModel").ErrCode);
+                Assert.True(after.Score > before.Score, before.Score + " then " + after.Score);
+            }
+        }
+
+        [Fact]
+        public void EngineRefusesUnknownParameterAndEmptyPaper()
+        {
+            using (var helper = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""))
+            {
+                var parms = new Dictionary<string, string> { { "category", "read_sentence" }, { "no_such_param", "1" } };
+                var unknown = Assert.Throws<EvalException>(() => helper.BeginEval(Encoding.UTF8.GetBytes(TestAudio.Paper), parms));
+                parms.Remove("no_such_param");
+                var empty = Assert.Throws<EvalException>(() => helper.BeginEval(Encoding.UTF8.GetBytes(" \n "), parms));
+                Assert.NotEqual(0, unknown.ErrorCode);
+                Assert.NotEqual(0, empty.ErrorCode);
+                Assert.NotEqual(unknown.ErrorCode, empty.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void DllImporterCallsAnExportByName()
+        {
+            IntPtr hLib = DllImporter.LoadLibraryW(TestAudio.EnginePath);
+            Assert.NotEqual(IntPtr.Zero, hLib);
+            var about = (ProcAbout)DllImporter.InvokeMethod<ProcAbout>(hLib, "IseAbout");
+            var buf = new StringBuilder(30);
+            Assert.Equal(0, about("version", buf, buf.Capacity));
+            Assert.NotEqual(string.Empty, buf.ToString());
+            Assert.NotEqual(0, DllImporter.FreeLibrary(hLib));
+            Assert.Equal(IntPtr.Zero, DllImporter.GetProcAddress(IntPtr.Zero, "IseAbout"));
+
+            byte[] bytes = { 1, 2, 3, 250 };
+            Assert.Equal(bytes, DllImporter.PtrToBytes(DllImporter.BytesToPtr(bytes), bytes.Length));
+            IntPtr copy = DllImporter.BytesToPtr2(bytes);
+            Assert.Equal(bytes, DllImporter.PtrToBytes(copy, bytes.Length));
+            Marshal.FreeHGlobal(copy);
+        }
+
+        [Fact]
+        public void OfflineEvalOnAFreshEntryReportsTheResult()
+        {
+            string dir = TestAudio.NewTempDir();
+            TestAudio.WriteWav(dir, "rec.wav", TestAudio.Bursts(5, 12000));
+            var entry = new EvaluateEntryDynamic("", TestAudio.EnginePath, new List<string>());
+            var over = new List<OnEvalOverEventArgs>();
+            OnEvalResultEventArgs result = null;
+            entry.OnEvalOver += (s, e) => over.Add(e);
+            entry.OnEvalResult += (s, e) => result = e;
+
+            entry.OfflineEval(TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Evaluate));
+            Assert.True(File.Exists(over.Single().DistFile));
+            Assert.Null(result);
+
+            entry.OfflineEval(TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate));
+            Assert.Equal(2, over.Count);
+            Assert.True(result.EvalResult.EvalJsonModel.Score > 90);
+            entry.Dispose();
+        }
+
+        [Fact]
+        public void StepwiseOfflineEvalRaisesEvalOverOnAWorker()
+        {
+            string dir = TestAudio.NewTempDir();
+            var entry = new EvaluateEntryDynamic("", TestAudio.EnginePath, new List<string>());
+            var done = new ManualResetEvent(false);
+            string distFile = null;
+            entry.OnEvalOver += (s, e) => { distFile = e.DistFile; done.Set(); };
+
+            var record = TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Evaluate);
+            entry.BeginOffLineEval(record);
+            byte[] pcm = TestAudio.Bursts(5, 12000);
+            for (int s = 0; s + 3200 <= pcm.Length; s += 3200)
+            {
+                entry.DoEval(pcm.Skip(s).Take(3200).ToArray());
+            }
+            entry.EndOffLineEval(record);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(Path.Combine(dir, "rec.dat"), distFile);
+            entry.Dispose();
+        }
+    }
+}
