@@ -72,5 +72,22 @@ namespace EvaluateLib.Tests
             Assert.Equal("20", info.UserInfo.Age);
             Assert.Throws<FileNotFoundException>(() => LicenseHelper.GetLicense(file + ".missing"));
         }
+
+        [Fact]
+        public void LicenseFieldsWrittenNativelyReadBack()
+        {
+            string file = Path.Combine(TestAudio.NewTempDir(), "license.dat");
+            Assert.Equal(0, LicenseHelper.WriteSn("OLD-SERIAL", file));
+            Assert.Equal(0, LicenseHelper.WriteMcode("MACHINE-01", file));
+            Assert.Equal(0, LicenseHelper.WriteActCode("ACTIVE-02", file));
+            new ActiveHelper(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ActiveHelper.dll")).WriteSn("NEW-SERIAL", file);
+
+            LicenseInfo info = new LicenseHelper(file).GetLicenseInfo();
+            Assert.Equal(new[] { "NEW-SERIAL", "MACHINE-01", "ACTIVE-02" }, new[] { info.SerialNumber, info.MachineCode, info.ActiveCode });
+
+            byte[] before = File.ReadAllBytes(file);
+            Assert.NotEqual(0, LicenseHelper.WriteSn(new string('9', 28), file));
+            Assert.Equal(before, File.ReadAllBytes(file));
+        }
     }
 }
