@@ -252,8 +252,8 @@ int IseInputAppend(const void *data, int len)
         bytes += take;
         len -= take;
         if (se.carry_len == CHUNK_BYTES) {
+            se.carry_len = 0; /* first: a callback may append again */
             add_chunk(se.carry, CHUNK_BYTES);
-            se.carry_len = 0;
         }
     }
     return ISE_SUCCESS;

@@ -359,9 +359,7 @@ namespace EvaluateLib.Dynamic
             _userModelFile = recordInfo.TempPath + "\\" + "SEE43_EN_suit.irp";
 
             Int32 retVal = _iflyseMgr.IseSaveUserModel(_userModelFile, "iflytek_SEE43");
-            // Logs 0 instead of retVal, so the log event never shows a save failure; only log4net
-            // records it.
-            WriteEvalLog(0, "IseSaveUserModel", _userModelFile, "iflytek_SEE43", "", "");
+            WriteEvalLog(retVal, "IseSaveUserModel", _userModelFile, "iflytek_SEE43", "", "");
             if (retVal != 0)
             {
                 LogUtil.Log.ErrorFormat("EvalHelper::IseSaveUserModel:ErrorCode:{0}", retVal);

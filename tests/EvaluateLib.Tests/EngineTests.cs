@@ -73,13 +73,34 @@ namespace EvaluateLib.Tests
             {
                 helper.EvalLogDetail += (s, e) => log.Add(e);
                 var before = Evaluate(helper, sentence, TestAudio.Bursts(5, 3000), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
+                chapter.TempPath = Path.Combine(dir, "missing", "dir");
                 Evaluate(helper, chapter, TestAudio.Bursts(5, 3000), EvalWay.Local, null);
+                Assert.NotEqual(0, log.Last(x => x.EvalStep == "IseSaveUserModel").ErrCode);
+                chapter.TempPath = dir;
+                Evaluate(helper, chapter, TestAudio.Bursts(5, 3000), EvalWay.Local, null);
+                Assert.Equal(0, log.Last(x => x.EvalStep == "IseSaveUserModel").ErrCode);
                 var after = Evaluate(helper, sentence, TestAudio.Bursts(5, 3000), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
 
                 Assert.Equal(0, log.Single(x => x.EvalStep == "IseLoadUserModel").ErrCode);
                 Assert.Equal(0, log.Single(x => x.EvalStep == "IseBindUserModel").ErrCode);
                 Assert.True(after.Score > before.Score, before.Score + " then " + after.Score);
             }
+        }
+
+        [Fact]
+        public void VadReportsTheEndOfSpeechAfterTheLastWord()
+        {
+            var record = TestAudio.Record(TestAudio.NewTempDir(), EvalWay.Local, RecordPurpose.Evaluate);
+            record.EvalParms["vad_enable"] = "1";
+            var events = new List<ClientEvalEvent>();
+            using (var helper = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""))
+            {
+                helper.EvalProcessing += (s, e) => events.Add(e.EventType);
+                Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Local, null);
+            }
+            int end = events.IndexOf(ClientEvalEvent.VADEndpoint);
+            Assert.Equal(5, events.Take(end).Count(x => x == ClientEvalEvent.EvalProcessing));
+            Assert.Equal(1, events.Count(x => x == ClientEvalEvent.VADEndpoint));
         }
 
         [Fact]
