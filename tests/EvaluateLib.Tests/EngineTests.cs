@@ -165,7 +165,8 @@ namespace EvaluateLib.Tests
             var entry = new EvaluateEntryDynamic("", TestAudio.EnginePath, new List<string>());
             var done = new ManualResetEvent(false);
             string distFile = null;
-            entry.OnEvalOver += (s, e) => { distFile = e.DistFile; done.Set(); };
+            entry.OnEvalOver += (s, e) => distFile = e.DistFile;
+            entry.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseDestroyInstance") done.Set(); };
 
             var record = TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Evaluate);
             entry.BeginOffLineEval(record);

@@ -82,11 +82,13 @@ namespace EvaluateLib.Tests
                 entry.OnMeterChanged += (s, e) => meters.Add(e.Value);
                 entry.OnEvalOver += (s, e) => over = e;
                 entry.OnEvalResult += (s, e) => result = e;
+                int freed = 0;
+                entry.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseDestroyInstance") freed++; };
 
                 entry.StartRecord(TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Evaluate));
                 Pump(() => meters.Count >= 26);
                 entry.StopRecord();
-                Pump(() => over != null);
+                Pump(() => freed == 1);
                 Assert.Equal(new[] { "EvalBegin", "Begin:RecordBegin", "Process:0", "Process:1", "Process:2", "Process:3", "Process:4", "End:RecordEnd" }, events);
                 Assert.True(File.Exists(over.DistFile));
                 Assert.Null(result);
@@ -97,7 +99,7 @@ namespace EvaluateLib.Tests
                 entry.StartRecord(TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate));
                 Pump(() => meters.Count >= 52);
                 entry.StopRecord();
-                Pump(() => result != null);
+                Pump(() => freed == 2);
                 Assert.NotNull(over);
                 Assert.Equal(0, result.ErrorCode);
                 Assert.True(result.EvalResult.EvalJsonModel.Score > 90, result.EvalResult.ToString());
