@@ -78,12 +78,22 @@ static void put(char *dst, int cap, const char *src, int len)
     dst[len] = 0;
 }
 
-static void reset_instance(void)
+/* Drops the paper and the audio of the last input. */
+static void clear_input(void)
 {
     free(se.paper);
     free(se.words);
     free(se.sentences);
     free(se.chunks);
+    se.paper = NULL; se.words = NULL; se.sentences = NULL; se.chunks = NULL;
+    se.nwords = se.nsentences = se.nchunks = se.chunk_cap = 0;
+    se.carry_len = se.heard = se.vad_sent = 0;
+    se.run_beg = -1;
+}
+
+static void reset_instance(void)
+{
+    clear_input();
     memset(&se, 0, sizeof se);
     strcpy(se.result_type, "score");
     strcpy(se.vad_enable, "0");
@@ -180,11 +190,7 @@ int IseInputBegin(const void *paper, int paperLen, ISECALLBACK callback)
 {
     if (!se.active) return ISE_ERR_NO_INSTANCE;
     if (!paper || paperLen <= 0) return ISE_ERR_INVALID_PAPER;
-    free(se.paper); free(se.words); free(se.sentences); free(se.chunks);
-    se.words = NULL; se.sentences = NULL; se.chunks = NULL;
-    se.nwords = se.nsentences = se.nchunks = se.chunk_cap = 0;
-    se.carry_len = se.heard = se.vad_sent = 0;
-    se.run_beg = -1;
+    clear_input();
     se.paper = malloc(paperLen + 1);
     memcpy(se.paper, paper, paperLen);
     se.paper[paperLen] = 0;
