@@ -101,13 +101,12 @@ namespace EvaluateLib.Dynamic
             item.ItemIndex = itemIndex;
             item.SyllIndex = syllIndex;
 
-            StringBuilder nameVal = new StringBuilder();
+            StringBuilder nameVal = new StringBuilder(1024);
             Int32 confidence = 0;
             Single score = 0;
             Int32 beginPos = 0;
             Int32 endPos = 0;
-            // nameVal is created with the default capacity, so the native side receives a small
-            // buffer for the name.
+            // A capacity of 1024 holds a whole sentence; the native call writes the name into it.
             Int32 retVal = _iflyseMgr.IseGetResult(itemIndex, syllIndex, nameVal, ref confidence, ref score, ref beginPos, ref endPos);
 
             // The log event is raised before the error check, so failed reads are logged too.

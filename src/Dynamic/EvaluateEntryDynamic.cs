@@ -452,8 +452,8 @@ namespace EvaluateLib.Dynamic
         public void StopRecord()
         {
             #region 音频调节专用  判断调节音量 直接返回能量值给上层
-            // Volume calibration has its own stop path. It reports the average meter value and
-            // clears the purpose and counters, but it never stops or resets the device here.
+            // Volume calibration has its own stop path. It reports the average meter value,
+            // clears the purpose and counters, then stops and resets the device.
             if (_recInfo != null && _recInfo.RecordPurpose == RecordPurpose.Regulate)
             {
                 int result = 0;
@@ -471,6 +471,7 @@ namespace EvaluateLib.Dynamic
                 _recInfo.RecordPurpose = RecordPurpose.Null;
                 _energy = 0;
                 _energyCount = 0;
+                AudioReset();
             }
             #endregion
             else if (_curRecStatus == EvalStatus.RecordStoped || _curRecStatus == EvalStatus.Null)
@@ -611,10 +612,7 @@ namespace EvaluateLib.Dynamic
         {
             try
             {
-                // Any of these fields can be null after AudioReset. The exception is caught, which
-                // skips the remaining disposals.
-                _speechMgr.Dispose();
-                _wavWriter.Dispose();
+                AudioReset();
                 _evalMgr.Dispose();
             }
             catch (Exception ex)

@@ -42,8 +42,8 @@ namespace EvaluateLib.Tests
                 var loud = Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Local, null);
                 Assert.Equal(0, loud.ErrCode);
                 EvaluatingResult model = loud.EvalResultDetail.EvalJsonModel;
-                Assert.Equal(new[] { "Good morning.", "How are you?" }, model.DetailVeracity.Select(x => x.Txt));
-                Assert.Equal(new[] { "How", "are", "you" }, model.DetailVeracity[1].Words.Select(x => x.Txt));
+                Assert.Equal(new[] { "Good morning.", "Everybody remembers yesterday." }, model.DetailVeracity.Select(x => x.Txt));
+                Assert.Equal(new[] { "Everybody", "remembers", "yesterday" }, model.DetailVeracity[1].Words.Select(x => x.Txt));
                 Assert.Equal(100, model.Integrity);
                 Assert.True(model.Score > 90 && model.FluencyScore < 100, model.ToString());
                 Assert.Equal("0", model.DetailVeracity[0].Words[0].EC);
@@ -156,6 +156,7 @@ namespace EvaluateLib.Tests
             Assert.Equal(2, over.Count);
             Assert.True(result.EvalResult.EvalJsonModel.Score > 90);
             entry.Dispose();
+            Assert.DoesNotContain("iFlySEDll.dll", File.ReadAllText("/proc/self/maps"));
         }
 
         [Fact]

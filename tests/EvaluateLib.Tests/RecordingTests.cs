@@ -138,6 +138,9 @@ namespace EvaluateLib.Tests
                 entry.StartRecord(TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Regulate));
                 Pump(() => meters.Count >= 8);
                 entry.StopRecord();
+                byte[] recorded = Samples(Path.Combine(dir, "rec.wav"));
+                Assert.True(recorded.Length >= 8 * 3200);
+                Assert.Equal(TestAudio.Bursts(2, 12000).Take(recorded.Length), recorded);
 
                 var positive = meters.Where(x => x > 0).ToList();
                 Assert.True(positive.Count > 0 && positive.Count < meters.Count);

@@ -15,7 +15,7 @@ namespace EvaluateLib.Tests
     {
         public static readonly string EnginePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "iFlySEDll.dll");
 
-        public const string Paper = "Good morning. How are you?";
+        public const string Paper = "Good morning. Everybody remembers yesterday.";
 
         public static byte[] Bursts(int count, short amplitude)
         {
