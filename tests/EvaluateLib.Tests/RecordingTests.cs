@@ -129,7 +129,8 @@ namespace EvaluateLib.Tests
         [Fact]
         public void RegulateReportsTheAverageMeterLevel()
         {
-            OnUiThread(TestAudio.Bursts(2, 12000), (dir, entry) =>
+            byte[] mic = TestAudio.Bursts(2, 12000);
+            OnUiThread(mic, (dir, entry) =>
             {
                 var meters = new List<int>();
                 OnRegumvOverEventArgs over = null;
@@ -140,7 +141,7 @@ namespace EvaluateLib.Tests
                 entry.StopRecord();
                 byte[] recorded = Samples(Path.Combine(dir, "rec.wav"));
                 Assert.True(recorded.Length >= 8 * 3200);
-                Assert.Equal(TestAudio.Bursts(2, 12000).Take(recorded.Length), recorded);
+                Assert.Equal(mic.Take(recorded.Length), recorded);
 
                 var positive = meters.Where(x => x > 0).ToList();
                 Assert.True(positive.Count > 0 && positive.Count < meters.Count);
