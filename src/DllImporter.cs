@@ -33,6 +33,11 @@ namespace EvaluateLib
         public static Delegate InvokeMethod<T>(IntPtr hLib, String funcName)
         {
             IntPtr funPtr = GetProcAddress(hLib, funcName);
+            // A library that failed to load (a zero handle) or a missing export gives a zero address.
+            if (funPtr == IntPtr.Zero)
+            {
+                throw new EntryPointNotFoundException(string.Format(hLib == IntPtr.Zero ? "{0}: the library is not loaded" : "{0}: no such export", funcName));
+            }
             return Marshal.GetDelegateForFunctionPointer(funPtr, typeof(T));
         }
 
@@ -40,10 +45,11 @@ namespace EvaluateLib
         /// 将Byte数组转换为IntPtr指针 
         /// </summary> 
         /// <param name="bytes">byte数组</param> 
-        public static IntPtr BytesToPtr(byte[] bytes)
+        /// <param name="hObject">the pin on bytes: the caller frees it with Free() once the pointer is no longer used</param> 
+        public static IntPtr BytesToPtr(byte[] bytes, out GCHandle hObject)
         {
             //该释放由外层方法来处理
-            GCHandle hObject = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            hObject = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             IntPtr pObject = hObject.AddrOfPinnedObject();
             return pObject;
         }

@@ -25,12 +25,12 @@ namespace EvaluateLib.Dynamic
 
         private readonly IFlySE _iflyseMgr;
         /// <summary>
-        /// Static and shared by every EvalHelper, so a second instance replaces the signal the
-        /// first one's EndEval may be waiting on.
+        /// Each EvalHelper has its own, set by its own callback, so a second instance leaves the
+        /// signal the first one's EndEval may be waiting on alone.
         /// </summary>
-        private static ManualResetEvent endSignal;
+        private ManualResetEvent endSignal;
         /*************** 回调函数 ******************/
-        private static ISECALLBACK _onIseCallBack;
+        private ISECALLBACK _onIseCallBack;
 
         /*******************回调事件面向编程*******************/
         public event EventHandler<EvalProcessingArgs> EvalProcessing;
@@ -57,8 +57,8 @@ namespace EvaluateLib.Dynamic
         public EvalHelper(string iflyseDll, List<string> dependDlls, string activeKey)
         {
             _iflyseMgr = new IFlySE(iflyseDll, dependDlls);
-            // Kept in a static field so the delegate passed to native code is not collected while
-            // the engine can still call back.
+            // Kept in a field of this helper so the delegate passed to native code is not collected
+            // while the engine can still call back, and a second helper does not replace it.
             _onIseCallBack = new ISECALLBACK(OnEvalCallback);
 
             Int32 retVal = _iflyseMgr.IseInitialize();
@@ -279,14 +279,15 @@ namespace EvaluateLib.Dynamic
             // if EvalParms has no "category" key. Chapter categories skip the unload.
             if (_recondInfo != null && _recondInfo.EvalParms["category"] != "read_chapter" && _recondInfo.EvalParms["category"] != "read_chapter_js" && _hModelHandle != 0)
             {
-                // _hModelHandle is not reset after the unload, so BeginEval will still see it as
-                // nonzero and bind it again.
+                // _hModelHandle is reset after the unload, so BeginEval binds only a model it has
+                // loaded again.
                 retVal = _iflyseMgr.IseUnloadUserModel(_hModelHandle);
                 WriteEvalLog(retVal, "IseUnloadUserModel", _hModelHandle);
                 if (retVal != 0)
                 {
                     LogUtil.Log.ErrorFormat("EvalHelper::IseUnloadUserModel:ErrorCode:{0}", retVal);
                 }
+                _hModelHandle = 0;
             }
         }
 
@@ -459,94 +460,102 @@ namespace EvaluateLib.Dynamic
             _recondInfo = recordInfo;
             ClientEvalResultArgs ea = new ClientEvalResultArgs();
             ea.ErrCode = 0;
+            ea.EvalWay = evalWay;
+            ea.DistFile = distFile;
             ClientEvalResult result = new ClientEvalResult();
             result.EvalJsonModel = new EvaluatingResult();
-            Int32 retVal = _iflyseMgr.IseInputFinish();
-            WriteEvalLog(retVal, "IseInputFinish");
-
-            // With no EvalFinished subscriber the engine is neither waited on nor read, and the
-            // instance is only freed.
-            if (EvalFinished != null)
+            try
             {
-                if (retVal != 0)
+                Int32 retVal = _iflyseMgr.IseInputFinish();
+                WriteEvalLog(retVal, "IseInputFinish");
+
+                // With no EvalFinished subscriber the engine is neither waited on nor read, and the
+                // instance is only freed.
+                if (EvalFinished != null)
                 {
-                    ea.ErrCode = retVal;
-                    LogUtil.Log.ErrorFormat("EvalHelper::IseInputFinish:ErrorCode:{0}", retVal);
-                    retVal = _iflyseMgr.IseCancel();
-                    WriteEvalLog(retVal, "IseCancel");
-                    if (retVal != 0) LogUtil.Log.ErrorFormat("EvalHelper::IseCancel:ErrorCode:{0}", retVal);
-                }
-                else
-                {
-                    // Blocks with no timeout until the callback sets endSignal on an error, a
-                    // state of 2 or 5, or a score event.
-                    endSignal.WaitOne(); //阻塞
-                    if (recordInfo.EvalParms["category"] == "read_chapter" || recordInfo.EvalParms["category"] == "read_chapter_js")
+                    if (retVal != 0)
                     {
-                        SaveUserModel(recordInfo);
+                        ea.ErrCode = retVal;
+                        LogUtil.Log.ErrorFormat("EvalHelper::IseInputFinish:ErrorCode:{0}", retVal);
+                        retVal = _iflyseMgr.IseCancel();
+                        WriteEvalLog(retVal, "IseCancel");
+                        if (retVal != 0) LogUtil.Log.ErrorFormat("EvalHelper::IseCancel:ErrorCode:{0}", retVal);
                     }
-                    switch (evalWay)
+                    else
                     {
-                        case EvalWay.Local:
-                            LogUtil.Log.Info("Local: getting evaluate data!");
-                            retVal = _iflyseMgr.IseFinalProcess();
-                            WriteEvalLog(retVal, "IseFinalProcess");
-                            if (retVal != 0) 
-                            {
-                                ea.ErrCode = retVal; 
-                            }
-                            // Logged at warn level even when retVal is 0.
-                            LogUtil.Log.WarnFormat("EvalHelper::IseFinalProcess:ErrorCode:{0}", retVal);
+                        // Blocks with no timeout until the callback sets endSignal on an error, a
+                        // state of 2 or 5, or a score event.
+                        endSignal.WaitOne(); //阻塞
+                        if (recordInfo.EvalParms["category"] == "read_chapter" || recordInfo.EvalParms["category"] == "read_chapter_js")
+                        {
+                            SaveUserModel(recordInfo);
+                        }
+                        switch (evalWay)
+                        {
+                            case EvalWay.Local:
+                                LogUtil.Log.Info("Local: getting evaluate data!");
+                                retVal = _iflyseMgr.IseFinalProcess();
+                                WriteEvalLog(retVal, "IseFinalProcess");
+                                if (retVal != 0) 
+                                {
+                                    ea.ErrCode = retVal; 
+                                }
+                                // Logged at warn level even when retVal is 0.
+                                LogUtil.Log.WarnFormat("EvalHelper::IseFinalProcess:ErrorCode:{0}", retVal);
 
-                            LogUtil.Log.Info("EvalHelper::Begin get evaluate result!");
+                                LogUtil.Log.Info("EvalHelper::Begin get evaluate result!");
 
-                            // 读取测评结果.
-                            ea.EvalResultDetail = GetResultDetails().ToEvalResult();
-                            var eval_result = ea.EvalResultDetail.EvalJsonModel;
-                            LogUtil.Log.InfoFormat("EvalHelper::evaluate result: Score:{0};FluencyScore:{1};AccuracyScore:{2}", 
-                                eval_result.Score, eval_result.FluencyScore, eval_result.AccuracyScore);
+                                // 读取测评结果.
+                                ea.EvalResultDetail = GetResultDetails().ToEvalResult();
+                                var eval_result = ea.EvalResultDetail.EvalJsonModel;
+                                LogUtil.Log.InfoFormat("EvalHelper::evaluate result: Score:{0};FluencyScore:{1};AccuracyScore:{2}", 
+                                    eval_result.Score, eval_result.FluencyScore, eval_result.AccuracyScore);
 
-                            LogUtil.Log.Info("Local: get evaluate over!");
-                            break;
-                        case EvalWay.Server:
-                            LogUtil.Log.Info("EvalHelper::Server: building dat file!");
-                            Int32 serialzeSize = 0;
-                            // First asks for the size, then serializes into a buffer of exactly
-                            // that many bytes and writes it to distFile.
-                            retVal = _iflyseMgr.IseGetSerializeSize(ref serialzeSize);
-                            WriteEvalLog(retVal, "IseGetSerializeSize", serialzeSize);
-                            if (retVal != 0)
-                            {
-                                LogUtil.Log.ErrorFormat("EvalHelper::IseGetSerializeSize:ErrorCode:{0}", retVal);
-                                ea.ErrCode = retVal;
-                            }
-                            else
-                            {
-                                byte[] data = new byte[serialzeSize];
-                                retVal = _iflyseMgr.IseSerializeInstance(data, serialzeSize);
-                                WriteEvalLog(retVal, "IseSerializeInstance", data, serialzeSize);
+                                LogUtil.Log.Info("Local: get evaluate over!");
+                                break;
+                            case EvalWay.Server:
+                                LogUtil.Log.Info("EvalHelper::Server: building dat file!");
+                                Int32 serialzeSize = 0;
+                                // First asks for the size, then serializes into a buffer of exactly
+                                // that many bytes and writes it to distFile.
+                                retVal = _iflyseMgr.IseGetSerializeSize(ref serialzeSize);
+                                WriteEvalLog(retVal, "IseGetSerializeSize", serialzeSize);
                                 if (retVal != 0)
                                 {
-                                    LogUtil.Log.ErrorFormat("EvalHelper::IseSerializeInstance:ErrorCode:{0}", retVal);
+                                    LogUtil.Log.ErrorFormat("EvalHelper::IseGetSerializeSize:ErrorCode:{0}", retVal);
                                     ea.ErrCode = retVal;
                                 }
                                 else
                                 {
-                                    File.WriteAllBytes(distFile, data);
-                                    LogUtil.Log.Info("EvalHelper::Server: build dat file over!");
+                                    byte[] data = new byte[serialzeSize];
+                                    retVal = _iflyseMgr.IseSerializeInstance(data, serialzeSize);
+                                    WriteEvalLog(retVal, "IseSerializeInstance", data, serialzeSize);
+                                    if (retVal != 0)
+                                    {
+                                        LogUtil.Log.ErrorFormat("EvalHelper::IseSerializeInstance:ErrorCode:{0}", retVal);
+                                        ea.ErrCode = retVal;
+                                    }
+                                    else
+                                    {
+                                        File.WriteAllBytes(distFile, data);
+                                        LogUtil.Log.Info("EvalHelper::Server: build dat file over!");
+                                    }
                                 }
-                            }
-                            break;
-                    }
+                                break;
+                        }
 
+                    }
+                    // Falls back to an empty result so subscribers never receive a null
+                    // EvalResultDetail.
+                    ea.EvalResultDetail = ea.EvalResultDetail?? result;
+                    EvalFinished(this, ea);     
                 }
-                // Falls back to an empty result so subscribers never receive a null
-                // EvalResultDetail.
-                ea.EvalResultDetail = ea.EvalResultDetail?? result;
-                EvalFinished(this, ea);     
             }
-            // Always runs after the finish handling, including after a cancel.
-            FreeInstance();
+            finally
+            {
+                // Always runs after the finish handling, including after a cancel or a failure.
+                FreeInstance();
+            }
         }
 
         public string About(string infoKey)

@@ -52,6 +52,8 @@ namespace EvaluateLib.Dynamic
             catch (Exception ex)
             {
                 LogUtil.Log.Error("EvaluateEntryDynamic::ctor", ex);
+                // An entry without its engine helper can do nothing: the caller learns why here.
+                throw;
             }
         }
 
@@ -81,15 +83,19 @@ namespace EvaluateLib.Dynamic
                 //录音状态 发送 数据到科大的mgr进行处理；   
                 if (_curRecStatus == EvalStatus.Recording)
                 {
+                    // Only the first BytesRecorded bytes hold audio: a buffer the device hands back
+                    // when capture stops may be partly filled.
+                    byte[] recData = new byte[e.BytesRecorded];
+                    Array.Copy(e.Buffer, recData, e.BytesRecorded);
                     // Audio goes to the engine only when the purpose is Evaluate. The calibration
                     // path shares this handler but only records and meters.
                     if (_recInfo.RecordPurpose == RecordPurpose.Evaluate)
-                        _evalMgr.DoEval(e.Buffer);
+                        _evalMgr.DoEval(recData);
                     //保存录音数据
-                    _wavWriter.Write(e.Buffer, 0, e.Buffer.Length);
-                    int value = ByteToMeter(e.Buffer);
+                    _wavWriter.Write(recData, 0, recData.Length);
+                    int value = ByteToMeter(recData);
                     //显示音频数据
-                    InvokeOnMeterChanged(value, e.Buffer);
+                    InvokeOnMeterChanged(value, recData);
                 }
             }
             catch (Exception ex)
@@ -109,12 +115,12 @@ namespace EvaluateLib.Dynamic
                 if (_curRecStatus == EvalStatus.Recording)
                 {
                     //保存录音数据
-                    _wavWriter.Write(e.Buffer, 0, e.Buffer.Length);
-                    int value = ByteToMeter(e.Buffer);
-                    // The meter event gets its own copy of the buffer, so a subscriber holding it
-                    // is not affected when the device reuses e.Buffer.
-                    byte[] buffer2 = new byte[e.Buffer.Length];
-                    Array.Copy(e.Buffer, buffer2, e.Buffer.Length);
+                    _wavWriter.Write(e.Buffer, 0, e.BytesRecorded);
+                    // The meter event gets its own copy of the recorded bytes, so a subscriber
+                    // holding it is not affected when the device reuses e.Buffer.
+                    byte[] buffer2 = new byte[e.BytesRecorded];
+                    Array.Copy(e.Buffer, buffer2, e.BytesRecorded);
+                    int value = ByteToMeter(buffer2);
                     //显示音频数据
                     InvokeOnMeterChanged(value, buffer2);
                 }
@@ -127,12 +133,12 @@ namespace EvaluateLib.Dynamic
         }
 
         /// <summary>
-        /// _recInfo must be set before the engine finishes: StartRecord, OfflineEval and
-        /// BeginOffLineEval set it.
+        /// Reports by the way and result file of the evaluation that finished, which a recording
+        /// started since leaves alone.
         /// </summary>
         private void evalMgr_EvalFinished(object sender, ClientEvalResultArgs e)
         {
-            switch (_recInfo.EvalWay)
+            switch (e.EvalWay)
             {
                 case EvalWay.Server:
                    if (OnEvalOver != null)
@@ -140,9 +146,9 @@ namespace EvaluateLib.Dynamic
                         var args = new OnEvalOverEventArgs();
                         // DistFile is filled only when the engine actually produced the file.
                         // Otherwise the listener gets args with no DistFile.
-                        if (File.Exists(_distFile))
+                        if (File.Exists(e.DistFile))
                         {
-                            args.DistFile = _distFile;
+                            args.DistFile = e.DistFile;
                         }
                         OnEvalOver(this, args);
                     }
@@ -430,6 +436,7 @@ namespace EvaluateLib.Dynamic
             }
             catch(EvalException eEx)
             {
+                InvokeOnRecordBegin(OnRecordType.RecordError, MmResult.UnspecifiedError);
                 _curRecStatus = EvalStatus.RecordStoped;
                 AudioReset();
                 LogUtil.Log.Error(string.Format("EvaluateEntryDynamic::StartRecord:ErrorCode:{0}", eEx.ErrorCode));
@@ -443,6 +450,7 @@ namespace EvaluateLib.Dynamic
             }
             catch (Exception ex)
             {
+                InvokeOnRecordBegin(OnRecordType.RecordError, MmResult.UnspecifiedError);
                 _curRecStatus = EvalStatus.RecordStoped;
                 AudioReset();
                 LogUtil.Log.Error("EvaluateEntryDynamic::StartRecord", ex);                
@@ -511,8 +519,11 @@ namespace EvaluateLib.Dynamic
                 if (_recInfo != null && _recInfo.RecordPurpose == RecordPurpose.Evaluate)
                 {
                     // Scoring is finished off the caller's thread. OnEvalOver and OnEvalResult are
-                    // therefore raised on a worker thread.
-                    var thread = new Thread(() => _evalMgr.EndEval(_recInfo.EvalWay, _distFile, _recInfo));
+                    // therefore raised on a worker thread. It keeps this recording's record and
+                    // result file, which a new StartRecord replaces.
+                    var recInfo = _recInfo;
+                    var distFile = _distFile;
+                    var thread = new Thread(() => _evalMgr.EndEval(recInfo.EvalWay, distFile, recInfo));
                     thread.Start();
                 }
             }

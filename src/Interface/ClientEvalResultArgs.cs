@@ -11,5 +11,10 @@ namespace EvaluateLib.Interface
         /// </summary>
         public Int32 ErrCode { get; set; } 
         public ClientEvalResult EvalResultDetail { get; set; }
+        /// <summary>
+        /// The way and the result file that EndEval was given.
+        /// </summary>
+        public EvalWay EvalWay { get; set; }
+        public string DistFile { get; set; }
     }
 }

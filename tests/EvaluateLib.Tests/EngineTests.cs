@@ -22,12 +22,18 @@ namespace EvaluateLib.Tests
             ClientEvalResultArgs finished = null;
             EventHandler<ClientEvalResultArgs> handler = (s, e) => finished = e;
             helper.EvalFinished += handler;
-            helper.BeginEval(record.PaperBuffer, record.EvalParms);
-            for (int s = 0; s + 3200 <= pcm.Length; s += 3200)
+            // On a worker, so that an EndEval left waiting fails the test.
+            var worker = new Thread(() =>
             {
-                helper.DoEval(pcm.Skip(s).Take(3200).ToArray());
-            }
-            helper.EndEval(evalWay, distFile, record);
+                helper.BeginEval(record.PaperBuffer, record.EvalParms);
+                for (int s = 0; s + 3200 <= pcm.Length; s += 3200)
+                {
+                    helper.DoEval(pcm.Skip(s).Take(3200).ToArray());
+                }
+                helper.EndEval(evalWay, distFile, record);
+            }) { IsBackground = true };
+            worker.Start();
+            Assert.True(worker.Join(10000), "EndEval still waits");
             helper.EvalFinished -= handler;
             return finished;
         }
@@ -39,6 +45,12 @@ namespace EvaluateLib.Tests
             var record = TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate);
             using (var helper = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""))
             {
+                // A second helper made while the first waits for the engine leaves the first its own
+                // callback and signal.
+                var others = new List<EvalHelper>();
+                int words = 0;
+                helper.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseInputFinish" && others.Count == 0) others.Add(new EvalHelper(TestAudio.EnginePath, new List<string>(), "")); };
+                helper.EvalProcessing += (s, e) => { if (e.EventType == ClientEvalEvent.EvalProcessing) words++; };
                 var loud = Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Local, null);
                 Assert.Equal(0, loud.ErrCode);
                 EvaluatingResult model = loud.EvalResultDetail.EvalJsonModel;
@@ -51,6 +63,8 @@ namespace EvaluateLib.Tests
                 var quiet = Evaluate(helper, record, TestAudio.Bursts(5, 1500), EvalWay.Local, null).EvalResultDetail.EvalJsonModel;
                 Assert.True(quiet.Score < 30 && quiet.Integrity == 0, quiet.ToString());
                 Assert.Equal("1", quiet.DetailVeracity[0].Words[0].EC);
+                Assert.Equal(10, words);
+                others[0].Dispose();
 
                 string distFile = Path.Combine(dir, "rec.dat");
                 Assert.Equal(0, Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Server, distFile).ErrCode);
@@ -116,6 +130,7 @@ namespace EvaluateLib.Tests
                 Assert.NotEqual(0, empty.ErrorCode);
                 Assert.NotEqual(unknown.ErrorCode, empty.ErrorCode);
             }
+            Assert.ThrowsAny<Exception>(() => new EvaluateEntryDynamic("", TestAudio.EnginePath + ".missing", new List<string>()));
         }
 
         [Fact]
@@ -131,7 +146,9 @@ namespace EvaluateLib.Tests
             Assert.Equal(IntPtr.Zero, DllImporter.GetProcAddress(IntPtr.Zero, "IseAbout"));
 
             byte[] bytes = { 1, 2, 3, 250 };
-            Assert.Equal(bytes, DllImporter.PtrToBytes(DllImporter.BytesToPtr(bytes), bytes.Length));
+            GCHandle pin;
+            Assert.Equal(bytes, DllImporter.PtrToBytes(DllImporter.BytesToPtr(bytes, out pin), bytes.Length));
+            pin.Free();
             IntPtr copy = DllImporter.BytesToPtr2(bytes);
             Assert.Equal(bytes, DllImporter.PtrToBytes(copy, bytes.Length));
             Marshal.FreeHGlobal(copy);

@@ -83,21 +83,35 @@ namespace EvaluateLib.Tests
                 entry.OnEvalOver += (s, e) => over = e;
                 entry.OnEvalResult += (s, e) => result = e;
                 int freed = 0;
-                entry.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseDestroyInstance") freed++; };
+                var restarted = new ManualResetEvent(false);
+                entry.EvalLogDetail += (s, e) =>
+                {
+                    if (e.EvalStep == "IseInputFinish") restarted.WaitOne(10000);
+                    if (e.EvalStep == "IseDestroyInstance") freed++;
+                };
 
                 entry.StartRecord(TestAudio.Record(dir, EvalWay.Server, RecordPurpose.Evaluate));
                 Pump(() => meters.Count >= 26);
                 entry.StopRecord();
+                // A new recording started while the last one is evaluated leaves it its record and file.
+                var next = TestAudio.Record(dir, EvalWay.Local, RecordPurpose.JustRecord);
+                next.SoundName = "next.wav";
+                next.DistName = "next.dat";
+                entry.StartRecord(next);
+                restarted.Set();
                 Pump(() => freed == 1);
-                Assert.Equal(new[] { "EvalBegin", "Begin:RecordBegin", "Process:0", "Process:1", "Process:2", "Process:3", "Process:4", "End:RecordEnd" }, events);
+                entry.StopRecord();
+                Assert.Equal(new[] { "EvalBegin", "Begin:RecordBegin", "Process:0", "Process:1", "Process:2", "Process:3", "Process:4", "End:RecordEnd", "Begin:RecordBegin", "End:RecordEnd" }, events);
+                Assert.Equal(Path.Combine(dir, "rec.dat"), over.DistFile);
                 Assert.True(File.Exists(over.DistFile));
                 Assert.Null(result);
                 Assert.Equal(mic, Samples(Path.Combine(dir, "rec.wav")).Take(mic.Length));
                 Assert.Equal(TestAudio.Paper, File.ReadAllText(Path.Combine(dir, "paper.txt")));
 
                 over = null;
+                int heard = meters.Count;
                 entry.StartRecord(TestAudio.Record(dir, EvalWay.Local, RecordPurpose.Evaluate));
-                Pump(() => meters.Count >= 52);
+                Pump(() => meters.Count >= heard + 26);
                 entry.StopRecord();
                 Pump(() => freed == 2);
                 Assert.NotNull(over);
