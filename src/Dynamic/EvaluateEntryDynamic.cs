@@ -330,7 +330,6 @@ namespace EvaluateLib.Dynamic
 
         public void OfflineEval(RecordInfo recInfo)
         {
-            _recInfo = recInfo;
             _evalMgr.BeginEval(recInfo.PaperBuffer, recInfo.EvalParms);
             string waveFile = Path.Combine(recInfo.TempPath, recInfo.SoundName);
             var buffer = File.ReadAllBytes(waveFile);
@@ -358,13 +357,12 @@ namespace EvaluateLib.Dynamic
                 LogUtil.Log.Error("EvaluateEntryDynamic::OfflineEval : ",ex);
             }
 
-            _distFile = GetDistFile(recInfo);
-            _evalMgr.EndEval(recInfo.EvalWay, _distFile, recInfo);
+            string distFile = GetDistFile(recInfo);
+            _evalMgr.EndEval(recInfo.EvalWay, distFile, recInfo);
         }
 
         public void BeginOffLineEval(RecordInfo recInfo)
         {
-            _recInfo = recInfo;
             _evalMgr.BeginEval(recInfo.PaperBuffer, recInfo.EvalParms);
         }
 

@@ -47,9 +47,9 @@ namespace EvaluateLib.Tests
             {
                 // A second helper made while the first waits for the engine leaves the first its own
                 // callback and signal.
-                var others = new List<EvalHelper>();
+                EvalHelper other = null;
                 int words = 0;
-                helper.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseInputFinish" && others.Count == 0) others.Add(new EvalHelper(TestAudio.EnginePath, new List<string>(), "")); };
+                helper.EvalLogDetail += (s, e) => { if (e.EvalStep == "IseInputFinish" && other == null) other = new EvalHelper(TestAudio.EnginePath, new List<string>(), ""); };
                 helper.EvalProcessing += (s, e) => { if (e.EventType == ClientEvalEvent.EvalProcessing) words++; };
                 var loud = Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Local, null);
                 Assert.Equal(0, loud.ErrCode);
@@ -64,7 +64,7 @@ namespace EvaluateLib.Tests
                 Assert.True(quiet.Score < 30 && quiet.Integrity == 0, quiet.ToString());
                 Assert.Equal("1", quiet.DetailVeracity[0].Words[0].EC);
                 Assert.Equal(10, words);
-                others[0].Dispose();
+                other.Dispose();
 
                 string distFile = Path.Combine(dir, "rec.dat");
                 Assert.Equal(0, Evaluate(helper, record, TestAudio.Bursts(5, 12000), EvalWay.Server, distFile).ErrCode);
