@@ -42,7 +42,7 @@ namespace EvaluateLib.Dynamic
         }
         
         private Int32 _hModelHandle;
-        private RecordInfo _recondInfo;
+        private RecordInfo _recordInfo;
         private string _userModelFile;
 
 
@@ -136,8 +136,7 @@ namespace EvaluateLib.Dynamic
 
             Int32 i, j;
             SentenceScore sentenceScore;
-            Int32 k;
-            WordScore worldScore;
+            WordScore wordScore;
 
             try
             {
@@ -188,17 +187,17 @@ namespace EvaluateLib.Dynamic
                             try
                             {
                                 j++;
-                                worldScore = new WordScore();
+                                wordScore = new WordScore();
 
                                 _iflyseMgr.IseSetParam("result_type", "score");
-                                worldScore.WholeScore = GetResult(i, j);
+                                wordScore.WholeScore = GetResult(i, j);
 
                                 _iflyseMgr.IseSetParam("result_type", "error_detect");
-                                worldScore.ErrorDetectScore = GetResult(i, j);
+                                wordScore.ErrorDetectScore = GetResult(i, j);
 
                                 // A word is added only if both of its reads succeed; a
                                 // non-terminal error drops that word and the loop continues.
-                                sentenceScore.WordScores.Add(worldScore);
+                                sentenceScore.WordScores.Add(wordScore);
                             }
                             catch (EvalException ex)
                             {
@@ -275,9 +274,9 @@ namespace EvaluateLib.Dynamic
                 LogUtil.Log.ErrorFormat("EvalHelper::IseDestroyInstance:ErrorCode:{0}", retVal);
             }
 
-            // _recondInfo is the RecordInfo from the previous EndEval, and the index read throws
+            // _recordInfo is the RecordInfo from the previous EndEval, and the index read throws
             // if EvalParms has no "category" key. Chapter categories skip the unload.
-            if (_recondInfo != null && _recondInfo.EvalParms["category"] != "read_chapter" && _recondInfo.EvalParms["category"] != "read_chapter_js" && _hModelHandle != 0)
+            if (_recordInfo != null && _recordInfo.EvalParms["category"] != "read_chapter" && _recordInfo.EvalParms["category"] != "read_chapter_js" && _hModelHandle != 0)
             {
                 // _hModelHandle is reset after the unload, so BeginEval binds only a model it has
                 // loaded again.
@@ -457,7 +456,7 @@ namespace EvaluateLib.Dynamic
         {
             // Stored for FreeInstance, which decides by the category whether to unload the user
             // model.
-            _recondInfo = recordInfo;
+            _recordInfo = recordInfo;
             ClientEvalResultArgs ea = new ClientEvalResultArgs();
             ea.ErrCode = 0;
             ea.EvalWay = evalWay;
@@ -515,11 +514,11 @@ namespace EvaluateLib.Dynamic
                                 break;
                             case EvalWay.Server:
                                 LogUtil.Log.Info("EvalHelper::Server: building dat file!");
-                                Int32 serialzeSize = 0;
+                                Int32 serializeSize = 0;
                                 // First asks for the size, then serializes into a buffer of exactly
                                 // that many bytes and writes it to distFile.
-                                retVal = _iflyseMgr.IseGetSerializeSize(ref serialzeSize);
-                                WriteEvalLog(retVal, "IseGetSerializeSize", serialzeSize);
+                                retVal = _iflyseMgr.IseGetSerializeSize(ref serializeSize);
+                                WriteEvalLog(retVal, "IseGetSerializeSize", serializeSize);
                                 if (retVal != 0)
                                 {
                                     LogUtil.Log.ErrorFormat("EvalHelper::IseGetSerializeSize:ErrorCode:{0}", retVal);
@@ -527,9 +526,9 @@ namespace EvaluateLib.Dynamic
                                 }
                                 else
                                 {
-                                    byte[] data = new byte[serialzeSize];
-                                    retVal = _iflyseMgr.IseSerializeInstance(data, serialzeSize);
-                                    WriteEvalLog(retVal, "IseSerializeInstance", data, serialzeSize);
+                                    byte[] data = new byte[serializeSize];
+                                    retVal = _iflyseMgr.IseSerializeInstance(data, serializeSize);
+                                    WriteEvalLog(retVal, "IseSerializeInstance", data, serializeSize);
                                     if (retVal != 0)
                                     {
                                         LogUtil.Log.ErrorFormat("EvalHelper::IseSerializeInstance:ErrorCode:{0}", retVal);
