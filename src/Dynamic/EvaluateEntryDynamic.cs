@@ -118,11 +118,11 @@ namespace EvaluateLib.Dynamic
                     _wavWriter.Write(e.Buffer, 0, e.BytesRecorded);
                     // The meter event gets its own copy of the recorded bytes, so a subscriber
                     // holding it is not affected when the device reuses e.Buffer.
-                    byte[] buffer2 = new byte[e.BytesRecorded];
-                    Array.Copy(e.Buffer, buffer2, e.BytesRecorded);
-                    int value = ByteToMeter(buffer2);
+                    byte[] recData = new byte[e.BytesRecorded];
+                    Array.Copy(e.Buffer, recData, e.BytesRecorded);
+                    int value = ByteToMeter(recData);
                     //显示音频数据
-                    InvokeOnMeterChanged(value, buffer2);
+                    InvokeOnMeterChanged(value, recData);
                 }
             }
             catch (Exception ex)
@@ -314,12 +314,12 @@ namespace EvaluateLib.Dynamic
                 j++;
             }
             double total = 0;
-            foreach (var test in data)
+            foreach (var sample in data)
             {
                 // Sums absolute values, so positive and negative halves of the waveform count
                 // equally.
-                if (test > 0) total += test;
-                else total += -test;
+                if (sample > 0) total += sample;
+                else total += -sample;
             }
             // The value is the mean absolute amplitude as a percentage of full scale (32768). A
             // mean of 16384 gives 50. An empty buffer makes data.Length zero, so the double
