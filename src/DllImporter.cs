@@ -50,8 +50,7 @@ namespace EvaluateLib
         {
             //该释放由外层方法来处理
             hObject = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            IntPtr pObject = hObject.AddrOfPinnedObject();
-            return pObject;
+            return hObject.AddrOfPinnedObject();
         }
 
         /// <summary> 
