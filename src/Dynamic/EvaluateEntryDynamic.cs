@@ -376,8 +376,8 @@ namespace EvaluateLib.Dynamic
             //如果对这个处理按无效处理
             var thread = new Thread(() =>
                                         {
-                                            _distFile = GetDistFile(recInfo);
-                                            _evalMgr.EndEval(recInfo.EvalWay, _distFile, recInfo);
+                                            string distFile = GetDistFile(recInfo);
+                                            _evalMgr.EndEval(recInfo.EvalWay, distFile, recInfo);
                                         });
             thread.Start();
         }
